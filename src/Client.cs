@@ -12,22 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
-public sealed class ReleaseEntry {
-    public string path { get; set; }
-    public long size { get; set; }
-    public long wireSize { get; set; }
-    public string sha256 { get; set; }
-    public string encoding { get; set; }
-    public bool preserve { get; set; }
-}
-
-public sealed class ClientRelease {
-    public int schema { get; set; }
-    public string version { get; set; }
-    public List<ReleaseEntry> files { get; set; }
-    internal byte[] SignedManifest;
-}
-
 internal static class ReleaseFeed {
     internal static readonly Uri Production = new Uri("https://downloads.client-updates.example/");
     private static readonly Regex HashPattern = new Regex("\\A[a-f0-9]{64}\\z");

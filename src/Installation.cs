@@ -12,6 +12,22 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
+public sealed class ReleaseEntry {
+	public string path { get; set; }
+	public long size { get; set; }
+	public long wireSize { get; set; }
+	public string sha256 { get; set; }
+	public string encoding { get; set; }
+	public bool preserve { get; set; }
+}
+
+public sealed class ClientRelease {
+	public int schema { get; set; }
+	public string version { get; set; }
+	public List<ReleaseEntry> files { get; set; }
+	internal byte[] SignedManifest;
+}
+
 internal static class ReleaseFeed {
 	internal const int ManifestLimit = 8 * 1024 * 1024;
 	internal static readonly Uri Production = new Uri("https://downloads.launcher.example/");

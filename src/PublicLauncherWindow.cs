@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-internal sealed class PublicLauncherWindow : Form
+internal sealed partial class PublicLauncherWindow : Form
 {
     private const string SiteUrl = "https://zenvebex.example";
     private const string GameHost = "game.zenvebex.example";
