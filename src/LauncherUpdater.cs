@@ -73,12 +73,11 @@ internal static class LauncherUpdater
         }
         catch (Exception)
         {
-            // The backup is copied back only once the target may have been touched.
-            try
-            {
-                if (replacing) File.Copy(backup, target, true);
-                Run(target, RecoveryFlag);
-            }
+            // The backup is copied back only once the target may have been touched. A target
+            // that could not be written at all is still the old launcher, so it starts either way.
+            try { if (replacing) File.Copy(backup, target, true); }
+            catch (Exception) { }
+            try { Run(target, RecoveryFlag); }
             catch (Exception) { }
             return 1;
         }

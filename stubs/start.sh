@@ -3,14 +3,15 @@
 # a CA and certificate trusted by the system and Mono, hosts entries for the service names,
 # the sample client published as a signed release, the HTTPS server on 127.0.0.1:443 and the
 # game server. Safe to run twice. With --launcher-update it also publishes launcher 1.0.1.
-# Needs root, openssl and the packages the README names.
+# Needs root, openssl and the packages the README names. Each CA has a name of its own, so
+# the Mono store never keeps an older one of the same name.
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p run www
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 if [ ! -f run/server.pem ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZenveBex stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ZenveBex stand-in CA $(date +%s%N)" \
     -keyout run/ca.key -out run/ca.pem 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=downloads.launcher.example" \
     -keyout run/server.key -out run/server.csr 2>/dev/null
