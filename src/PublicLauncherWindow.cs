@@ -327,7 +327,7 @@ internal sealed partial class PublicLauncherWindow : Form
     private static bool IsClientFolder(string path)
     {
         // Any one marker counts as an existing client.
-        return File.Exists(Path.Combine(path, "system", "l2.exe"))
+        return File.Exists(Path.Combine(path, "system", "L2.exe"))
             || File.Exists(Path.Combine(path, ".zenvebex-install.json"))
             || Directory.Exists(Path.Combine(path, ".zenvebex-cache"));
     }

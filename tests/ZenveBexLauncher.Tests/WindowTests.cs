@@ -48,7 +48,7 @@ public class WindowTests
                 Control badge = StandIns.Field<Control>(window, "status");
                 await (Task)StandIns.Call(window, "RefreshServer");
                 Assert.Equal("Server online", badge.Text);
-                Assert.Equal("Public connection · 137 players online", badge.AccessibleDescription);
+                Assert.Equal("Public connection · 137 players online", StandIns.Field<ToolTip>(window, "statusDetails").GetToolTip(badge));
                 // Nothing listens on the local ports unless the game stand-in was asked to.
                 settings.route = "Local";
                 await (Task)StandIns.Call(window, "RefreshServer");
@@ -135,5 +135,16 @@ public class WindowTests
             }
             return Task.FromResult(0);
         });
+    }
+
+    [Fact]
+    public void AFolderWithTheGameIsAnExistingClient()
+    {
+        System.Reflection.MethodInfo isClient = typeof(PublicLauncherWindow).GetMethod("IsClientFolder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        string folder = StandIns.Temporary();
+        Directory.CreateDirectory(Path.Combine(folder, "system"));
+        Assert.False((bool)isClient.Invoke(null, new object[] { folder }));
+        File.WriteAllText(Path.Combine(folder, "system", "L2.exe"), "");
+        Assert.True((bool)isClient.Invoke(null, new object[] { folder }));
     }
 }
