@@ -46,6 +46,8 @@ public class LauncherUpdaterTests
             File.WriteAllBytes(stored, new byte[5000]);
             Exception error = Assert.Throws<InvalidDataException>(() => LauncherUpdater.Prepare(executable, CancellationToken.None));
             Assert.Equal("The launcher update did not pass verification.", error.Message);
+            File.WriteAllBytes(stored, File.ReadAllBytes(update).Take(4999).ToArray());
+            Assert.Throws<InvalidDataException>(() => LauncherUpdater.Prepare(executable, CancellationToken.None));
             File.Delete(stored);
         }
         finally
