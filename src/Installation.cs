@@ -31,8 +31,8 @@ public sealed class ClientRelease {
 internal static class ReleaseFeed {
 	internal const int ManifestLimit = 8 * 1024 * 1024;
 	internal static readonly Uri Production = new Uri("https://downloads.launcher.example/");
-	static readonly Regex HashPattern = new Regex(@"\A[a-f0-9]{64}\z");
-	static readonly Regex VersionPattern = new Regex(@"\A[0-9]+\.[0-9]+\.[0-9]+\z");
+	internal static readonly Regex HashPattern = new Regex(@"\A[a-f0-9]{64}\z");
+	internal static readonly Regex VersionPattern = new Regex(@"\A[0-9]+\.[0-9]+\.[0-9]+\z");
 	static readonly Regex DeviceName = new Regex(@"\A(?:CON|PRN|AUX|NUL|CONIN\$|CONOUT\$|COM[0-9¹²³]|LPT[0-9¹²³])\z", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
 	internal static JavaScriptSerializer Json() {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 internal static class LauncherUpdater
@@ -21,8 +20,8 @@ internal static class LauncherUpdater
         byte[] envelope = ReleaseFeed.Read(new Uri(ReleaseFeed.Production, "launcher/current.json"), 64 * 1024, token);
         LauncherRelease release = ReleaseFeed.Json().Deserialize<LauncherRelease>(Encoding.UTF8.GetString(ReleaseFeed.VerifiedPayload(envelope)));
         Version offered;
-        if (release == null || release.schema != 1 || release.version == null || !Regex.IsMatch(release.version, @"\A[0-9]+\.[0-9]+\.[0-9]+\z")
-            || !Version.TryParse(release.version, out offered) || release.sha256 == null || !Regex.IsMatch(release.sha256, @"\A[a-f0-9]{64}\z")
+        if (release == null || release.schema != 1 || release.version == null || !ReleaseFeed.VersionPattern.IsMatch(release.version)
+            || !Version.TryParse(release.version, out offered) || release.sha256 == null || !ReleaseFeed.HashPattern.IsMatch(release.sha256)
             || release.size <= 0 || release.size > 64 * 1024 * 1024)
             throw new InvalidDataException("Unsupported launcher release.");
         Version running = Assembly.GetExecutingAssembly().GetName().Version;
