@@ -54,10 +54,11 @@ public class WindowTests
                 await (Task)StandIns.Call(window, "RefreshServer");
                 Assert.Equal("Server offline", badge.Text);
                 Assert.False(StandIns.Field<bool>(window, "localOnline"));
+                System.Reflection.PropertyInfo usesLocal = typeof(PublicLauncherWindow).GetProperty("UsesLocal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 settings.route = "Auto";
-                Assert.False((bool)typeof(PublicLauncherWindow).GetProperty("UsesLocal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(window));
+                Assert.False((bool)usesLocal.GetValue(window));
                 StandIns.SetField(window, "localOnline", true);
-                Assert.True((bool)typeof(PublicLauncherWindow).GetProperty("UsesLocal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(window));
+                Assert.True((bool)usesLocal.GetValue(window));
             }
         });
     }
