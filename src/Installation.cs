@@ -271,11 +271,6 @@ internal sealed class ClientInstaller {
 				status.Report(new InstallProgress(InstallPhase.Installing, installedFiles, fileOperations));
 				displayInterval.Restart();
 			};
-			foreach (var item in changes) {
-				token.ThrowIfCancellationRequested();
-				Apply(item, token);
-				recordInstalled();
-			}
 			foreach (var old_file in old) {
 				token.ThrowIfCancellationRequested();
 				var local = PathFor(old_file.path);
@@ -283,7 +278,17 @@ internal sealed class ClientInstaller {
 				// files are left in place.
 				if (Matches(local, old_file, token)) {
 					File.Delete(local);
+					// Folders emptied by the deletion are removed too, so a new release can place a
+					// file where a folder of the old one stood.
+					for (var folder = Path.GetDirectoryName(local); folder.Length > root.Length && !Directory.EnumerateFileSystemEntries(folder).Any(); folder = Path.GetDirectoryName(folder)) {
+						Directory.Delete(folder);
+					}
 				}
+				recordInstalled();
+			}
+			foreach (var item in changes) {
+				token.ThrowIfCancellationRequested();
+				Apply(item, token);
 				recordInstalled();
 			}
 		}

@@ -86,6 +86,24 @@ public class InstallerTests
     }
 
     [Fact]
+    public void ReleaseThatTurnsAFileIntoAFolderAndBackIsInstalled()
+    {
+        string client = StandIns.SampleClient(), folder = StandIns.Temporary();
+        string regions = Path.Combine(client, "maps", "regions.txt");
+        Sync(folder, StandIns.Publish(client, "1.0.0"));
+        File.Delete(regions);
+        Directory.CreateDirectory(regions);
+        File.WriteAllText(Path.Combine(regions, "north.txt"), "north");
+        Sync(folder, StandIns.Publish(client, "1.0.1"));
+        AssertSame(client, folder, "maps/regions.txt/north.txt");
+
+        Directory.Delete(regions, true);
+        File.WriteAllText(regions, "one file again");
+        Sync(folder, StandIns.Publish(client, "1.0.2"));
+        AssertSame(client, folder, "maps/regions.txt");
+    }
+
+    [Fact]
     public void QuickCheckSkipsAnUnchangedReleaseButAFullCheckRepairs()
     {
         string client = StandIns.SampleClient(), folder = StandIns.Temporary();
