@@ -91,7 +91,8 @@ internal static class CameraProfile
             using (global::System.IO.Stream tooling = global::System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("l2encdec.exe"))
             using (global::System.IO.Stream output = File.Create(tool)) tooling.CopyTo(output);
             File.WriteAllBytes(source, original);
-            // Decoding is tried normally first, then retried with the -l flag.
+            // Decoding is tried normally first, then retried with the -l flag, which the encoding
+            // then keeps so the file stays in the format the game read.
             bool legacy = !Run(tool, "decode", false, null, source, decoded);
             if (legacy && !Run(tool, "decode", true, null, source, decoded))
                 throw new InvalidDataException("Could not read the game camera settings.");
@@ -100,7 +101,7 @@ internal static class CameraProfile
             // Returning the original makes the caller's equality check skip the write.
             if (normalized.SequenceEqual(plain)) return original;
             File.WriteAllBytes(decoded, normalized);
-            if (!Run(tool, "encode", false, protocol, decoded, encoded))
+            if (!Run(tool, "encode", legacy, protocol, decoded, encoded))
                 throw new InvalidDataException("Could not update the game camera settings.");
             return File.ReadAllBytes(encoded);
         }

@@ -32,21 +32,23 @@ public class CameraProfileTests
         Assert.Equal("[Engine.Input]\r\nMiddleMouse=Jump\r\n", File.ReadAllText(file));
     }
 
-    [Fact]
-    public void EncodedFileGoesThroughTheEmbeddedTool()
+    [Theory]
+    [InlineData("")]
+    [InlineData(" -l")]
+    public void EncodedFileGoesThroughTheEmbeddedToolInItsOwnMode(string mode)
     {
         string system = StandIns.Temporary(), file = Path.Combine(system, "user.ini");
         string tool = Path.Combine(system, "l2encdec.exe"), plain = Path.Combine(system, "plain.ini");
         using (Stream resource = typeof(CameraProfile).Assembly.GetManifestResourceStream("l2encdec.exe"))
         using (Stream output = File.Create(tool)) resource.CopyTo(output);
         File.WriteAllText(plain, Original, Encoding.GetEncoding(28591));
-        Assert.Equal(0, StandIns.Run(tool, "-c encode -p 121 -o \"" + file + "\" \"" + plain + "\""));
+        Assert.Equal(0, StandIns.Run(tool, "-c encode" + mode + " -p 121 -o \"" + file + "\" \"" + plain + "\""));
         byte[] encoded = File.ReadAllBytes(file);
 
         Assert.True(CameraProfile.Normalize(system));
         byte[] result = File.ReadAllBytes(file);
         Assert.Equal(Encoding.Unicode.GetBytes("Lineage2Ver121"), result.Take(28));
-        Assert.Equal(0, StandIns.Run(tool, "-c decode -o \"" + plain + "\" \"" + file + "\""));
+        Assert.Equal(0, StandIns.Run(tool, "-c decode" + mode + " -o \"" + plain + "\" \"" + file + "\""));
         Assert.Equal(Normalized, File.ReadAllText(plain));
         Assert.Equal(encoded, File.ReadAllBytes(file + ".zenvebex-camera-backup"));
     }
