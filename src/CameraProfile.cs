@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,7 +10,7 @@ using System.Text.RegularExpressions;
 
 internal static class CameraProfile
 {
-    private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+    private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
     /// <summary>
     /// Encoded files start with this UTF-16 marker. Six bytes of protocol digits follow it.
     /// </summary>
@@ -76,7 +77,7 @@ internal static class CameraProfile
         // raw string is reused when re-encoding.
         string protocol = Encoding.Unicode.GetString(original, ClientHeader.Length, 6);
         int value;
-        if (!int.TryParse(protocol, global::System.Globalization.NumberStyles.None, global::System.Globalization.CultureInfo.InvariantCulture, out value))
+        if (!int.TryParse(protocol, NumberStyles.None, CultureInfo.InvariantCulture, out value))
             throw new InvalidDataException("The camera settings file has an invalid header.");
 
         // A fresh folder for each call keeps concurrent runs from sharing files.
@@ -88,8 +89,8 @@ internal static class CameraProfile
         string encoded = Path.Combine(folder, "encoded.ini");
         try
         {
-            using (global::System.IO.Stream tooling = global::System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("l2encdec.exe"))
-            using (global::System.IO.Stream output = File.Create(tool)) tooling.CopyTo(output);
+            using (Stream tooling = Assembly.GetExecutingAssembly().GetManifestResourceStream("l2encdec.exe"))
+            using (Stream output = File.Create(tool)) tooling.CopyTo(output);
             File.WriteAllBytes(source, original);
             // Decoding is tried normally first, then retried with the -l flag, which the encoding
             // then keeps so the file stays in the format the game read.
@@ -147,7 +148,7 @@ internal static class CameraProfile
         // encoding is used. The mark is stripped here and reattached on output.
         Encoding encoding = original.Take(2).SequenceEqual(Encoding.Unicode.GetPreamble())
             ? Encoding.Unicode
-            : original.Take(3).SequenceEqual(Encoding.UTF8.GetPreamble()) ? Encoding.UTF8 : Bytes;
+            : original.Take(3).SequenceEqual(Encoding.UTF8.GetPreamble()) ? Encoding.UTF8 : Latin1;
         byte[] preamble = encoding.GetPreamble();
         string text = encoding.GetString(original, preamble.Length, original.Length - preamble.Length);
         // If any CRLF is present, lines split on CRLF only. A lone LF then stays inside a line.
@@ -160,35 +161,35 @@ internal static class CameraProfile
 
         foreach (string raw in lines)
         {
-            string text2 = raw.Trim();
-            if (text2.StartsWith("[", StringComparison.Ordinal) && text2.EndsWith("]", StringComparison.Ordinal))
+            string trimmed = raw.Trim();
+            if (trimmed.StartsWith("[", StringComparison.Ordinal) && trimmed.EndsWith("]", StringComparison.Ordinal))
             {
                 // Missing keys are appended before the next header, so they land at the end of the
                 // section being left.
                 AddMissing(result, settings, present);
                 present.Clear();
-                input = text2.Equals("[Engine.Input]", StringComparison.OrdinalIgnoreCase);
-                bool camera = text2.Equals("[Engine.LineagePlayerController]", StringComparison.OrdinalIgnoreCase);
+                input = trimmed.Equals("[Engine.Input]", StringComparison.OrdinalIgnoreCase);
+                bool camera = trimmed.Equals("[Engine.LineagePlayerController]", StringComparison.OrdinalIgnoreCase);
                 settings = input ? Input : camera ? Camera : null;
                 sawInput |= input;
                 sawCamera |= camera;
             }
-            int split = text2.IndexOf('=');
+            int split = trimmed.IndexOf('=');
             // Commented lines and lines with an empty key are never altered.
-            if (settings != null && split > 0 && !text2.StartsWith(";", StringComparison.Ordinal))
+            if (settings != null && split > 0 && !trimmed.StartsWith(";", StringComparison.Ordinal))
             {
-                string key = text2.Substring(0, split).Trim();
+                string key = trimmed.Substring(0, split).Trim();
                 string desired;
                 if (settings.TryGetValue(key, out desired))
                 {
                     present.Add(key);
                     // A matching value keeps the raw line with its spacing. Otherwise the line is
                     // rewritten unindented as key=desired. Every duplicate is rewritten.
-                    result.Add(text2.Substring(split + 1).Trim() == desired ? raw : key + "=" + desired);
+                    result.Add(trimmed.Substring(split + 1).Trim() == desired ? raw : key + "=" + desired);
                     continue;
                 }
                 // Debug bindings are dropped from the input section entirely.
-                if (input && DebugInput.IsMatch(text2.Substring(split + 1))) continue;
+                if (input && DebugInput.IsMatch(trimmed.Substring(split + 1))) continue;
             }
             result.Add(raw);
         }
@@ -202,7 +203,7 @@ internal static class CameraProfile
     private static void AddMissing(List<string> result, Dictionary<string, string> settings, HashSet<string> present)
     {
         if (settings == null) return;
-        foreach (KeyValuePair<string, string> created in settings)
-            if (!present.Contains(created.Key)) result.Add(created.Key + "=" + created.Value);
+        foreach (KeyValuePair<string, string> setting in settings)
+            if (!present.Contains(setting.Key)) result.Add(setting.Key + "=" + setting.Value);
     }
 }
