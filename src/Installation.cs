@@ -40,8 +40,7 @@ internal static class ReleaseFeed {
 	}
 
 	internal static ClientRelease Download(Uri source, System.Threading.CancellationToken token) {
-		var manifest = new Uri(source, "releases/current.json");
-		return Parse(Read(manifest, ManifestLimit, token));
+		return Parse(Read(new Uri(source, "releases/current.json"), ManifestLimit, token));
 	}
 
 	internal static byte[] Read(Uri endpoint, int limit, System.Threading.CancellationToken token) {
@@ -271,12 +270,12 @@ internal sealed class ClientInstaller {
 				status.Report(new InstallProgress(InstallPhase.Installing, installedFiles, fileOperations));
 				displayInterval.Restart();
 			};
-			foreach (var old_file in old) {
+			foreach (var dropped in old) {
 				token.ThrowIfCancellationRequested();
-				var local = PathFor(old_file.path);
+				var local = PathFor(dropped.path);
 				// Only files still matching their old signed hash are deleted; locally modified
 				// files are left in place.
-				if (Matches(local, old_file, token)) {
+				if (Matches(local, dropped, token)) {
 					File.Delete(local);
 					// Folders emptied by the deletion are removed too, so a new release can place a
 					// file where a folder of the old one stood.
@@ -324,12 +323,12 @@ internal sealed class ClientInstaller {
 		var uniques = changes.GroupBy(entry => entry.sha256).Select(group => group.First()).ToArray();
 		var total = uniques.Sum(entry => entry.wireSize);
 		var downloaded = uniques.Sum(entry => PartialLength(entry));
-		var preRelease = changes.Sum(entry => { var info = new FileInfo(PathFor(entry.path)); return info.Exists ? Math.Max(0L, entry.size - info.Length) : entry.size; });
+		var growth = changes.Sum(entry => { var info = new FileInfo(PathFor(entry.path)); return info.Exists ? Math.Max(0L, entry.size - info.Length) : entry.size; });
 		var drive = new DriveInfo(Path.GetPathRoot(root));
 		// Worked example: 100 MB to fetch with 40 MB already on disk, 50 MB of growth over current
 		// file sizes, and a largest file of 20 MB gives 100 − 40 + 50 + 20 + 32 = 162 MB required.
 		// The largest file covers unpacked.tmp.
-		var required = total - downloaded + preRelease + changes.Max(entry => entry.size) + 32L * 1024 * 1024;
+		var required = total - downloaded + growth + changes.Max(entry => entry.size) + 32L * 1024 * 1024;
 		if (drive.AvailableFreeSpace < required) {
 			throw new IOException(string.Format("There is not enough free space. Free {0:0.0} GB and try again.", (required - drive.AvailableFreeSpace) / 1073741824.0));
 		}
@@ -438,13 +437,13 @@ internal sealed class ClientInstaller {
 
 	void Apply(ReleaseEntry entry, System.Threading.CancellationToken token) {
 		var destination = PathFor(entry.path);
-		var source = PathFor(".zenvebex-cache/" + entry.sha256 + ".part");
+		var partial = Partial(entry);
 		// This fixed temporary name relies on Apply being called for one entry at a time.
 		var unpacked = PathFor(".zenvebex-cache/unpacked.tmp");
 		Directory.CreateDirectory(Path.GetDirectoryName(destination));
 		try {
 			try {
-				using (var input = File.OpenRead(source)) {
+				using (var input = File.OpenRead(partial)) {
 					using (var raw = entry.encoding == "gzip" ? (Stream)new GZipStream(input, CompressionMode.Decompress) : input)
 					using (var output = new FileStream(unpacked, FileMode.Create, FileAccess.Write, FileShare.None)) {
 						var buffer = new byte[128 * 1024];
@@ -464,7 +463,7 @@ internal sealed class ClientInstaller {
 			} catch (InvalidDataException error) {
 				// A partial that fails verification is deleted, so the next run downloads it again
 				// rather than reusing it.
-				File.Delete(source);
+				File.Delete(partial);
 				throw new InvalidDataException("Verification failed for " + entry.path + ". Select Check & Repair to retry.", error);
 			}
 			// A preserved file is still verified, but it is not placed if one already exists.
