@@ -91,12 +91,12 @@ internal sealed partial class PublicLauncherWindow : Form
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         DoubleBuffered = true;
-        using (Image dwarf = LoadArt("dark-elf.png"))
+        using (Image figure = LoadArt("dark-elf.png"))
         using (Image homeTemplate = LoadArt("ember-home.png"))
         using (Image installTemplate = LoadArt("ember-install.png"))
         {
-            homeArt = LauncherBackdrop.Compose(homeTemplate, dwarf, false);
-            installArt = LauncherBackdrop.Compose(installTemplate, dwarf, true);
+            homeArt = LauncherBackdrop.Compose(homeTemplate, figure, false);
+            installArt = LauncherBackdrop.Compose(installTemplate, figure, true);
         }
 
         CreateLayout();
@@ -540,8 +540,7 @@ internal sealed partial class PublicLauncherWindow : Form
             // raises it. It fires on a pool thread, so GameEnded is marshalled with BeginInvoke.
             // InvalidOperationException covers the handle being destroyed between the check and
             // the call.
-            Process current = game;
-            current.Exited += delegate
+            game.Exited += delegate
             {
                 try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(GameEnded)); }
                 catch (InvalidOperationException) { }
@@ -649,8 +648,7 @@ internal sealed partial class PublicLauncherWindow : Form
         checkingStatus = true;
         try
         {
-            Task<bool>[] localChecks = { LocalOpen(LocalLogin), LocalOpen(LocalWorld) };
-            Task<bool[]> localStatus = Task.WhenAll(localChecks);
+            Task<bool[]> localStatus = Task.WhenAll(LocalOpen(LocalLogin), LocalOpen(LocalWorld));
             Task<ServerStatus> publicStatus = Task.Run(delegate
             {
                 return Read<ServerStatus>(new Uri(SiteUrl + "/api/status"));
@@ -938,7 +936,7 @@ internal sealed partial class PublicLauncherWindow : Form
     {
         // Without a colour, the panel is a backdrop that paints the canvas art beneath it.
         Panel panel = background.HasValue
-            ? (Panel)new Panel { BackColor = background.Value }
+            ? new Panel { BackColor = background.Value }
             : new LauncherBackdrop(canvas);
         panel.Bounds = DesignBounds(x, y, width, height);
         canvas.Controls.Add(panel);
@@ -1167,13 +1165,13 @@ internal sealed partial class PublicLauncherWindow : Form
             Graphics graphics = args.Graphics;
             PaintControlBackdrop(this, graphics);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            Color ok = Online ? Color.FromArgb(120, 222, 167) : Muted;
+            Color foreground = Online ? Color.FromArgb(120, 222, 167) : Muted;
             using (GraphicsPath path = VineProgress.Rounded(new RectangleF(.5f, .5f, Width - 1, Height - 1), 7))
             using (SolidBrush fill = new SolidBrush(Online ? Color.FromArgb(25, 49, 39) : CardColor))
             using (Pen border = new Pen(Online ? Color.FromArgb(42, 74, 58) : Border))
-            using (SolidBrush dot = new SolidBrush(ok))
+            using (SolidBrush dot = new SolidBrush(foreground))
             { graphics.FillPath(fill, path); graphics.DrawPath(border, path); graphics.FillEllipse(dot, 11, (Height - 7) / 2, 7, 7); }
-            DrawText(graphics, Text, Font, new Rectangle(24, 0, Width - 29, Height), ok, TextFormatFlags.Default);
+            DrawText(graphics, Text, Font, new Rectangle(24, 0, Width - 29, Height), foreground, TextFormatFlags.Default);
         }
     }
 
