@@ -9,11 +9,11 @@ using System.Windows.Forms;
 
 internal static class PublicLauncher
 {
-    [System.STAThread]
+    [STAThread]
     static void Main(string[] args)
     {
-        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-        System.Net.ServicePointManager.DefaultConnectionLimit = 12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        ServicePointManager.DefaultConnectionLimit = 12;
         // The update step is handled before visual styles and the single-instance lock, so it runs
         // even while another launcher holds the mutex. Its result becomes the process exit code.
         if (args.Length != 0 && args[0] == "--apply-launcher-update")
