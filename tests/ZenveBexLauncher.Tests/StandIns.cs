@@ -34,10 +34,10 @@ internal static class StandIns
     /// <summary>A copy of the sample client that stubs/start.sh publishes.</summary>
     internal static string SampleClient()
     {
-        string copy = Temporary();
-        foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "run", "client"), "*", SearchOption.AllDirectories))
+        string copy = Temporary(), client = Path.Combine(Stubs, "run", "client");
+        foreach (string file in Directory.GetFiles(client, "*", SearchOption.AllDirectories))
         {
-            string target = copy + file.Substring(Path.Combine(Stubs, "run", "client").Length);
+            string target = copy + file.Substring(client.Length);
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }
